@@ -9,13 +9,13 @@ namespace Example
     {
       if (args.Length < 4)
       {
-        Console.WriteLine("usage: example <source folder> <destination folder> <file pattern> <extension>");
+        Console.WriteLine("usage: example <source folder> <destination folder> <file pattern> <extension> [<folder in archive>]");
         return;
       }
 
       try
       {
-        BackupLog backup = new BackupLog(args[0], args[1], args[2], args[3]);
+        BackupLog backup = args.Length > 4 ? new BackupLog(args[0], args[1], args[2], args[3], args[4]) : new BackupLog(args[0], args[1], args[2], args[3]);
         backup.onMessage += Console.WriteLine;
         backup.doWork();
       }

@@ -17,21 +17,20 @@ namespace BackupLogs
     private readonly string dstPath;
     private readonly string nameFileLog;
     private readonly string extension;
+    private readonly string nameFolder_Archive;
 
     
     public delegate void MethodMessage(String msg);
     public event MethodMessage onMessage;
 
 
-    /// <summary>
-    /// nameFolder_Archive is not read here. Inside the archive, entries always go under "Logs".
-    /// </summary>
     public BackupLog(String srcPath, String dstPath, String nameFileLog, String extension, string nameFolder_Archive = "Logs")
     {
       this.srcPath = srcPath;
       this.dstPath = dstPath;
       this.nameFileLog = nameFileLog;
       this.extension = extension;
+      this.nameFolder_Archive = nameFolder_Archive;
 
       // A missing source folder fails construction. A missing destination folder is created
       // instead.
@@ -100,7 +99,7 @@ namespace BackupLogs
               if (ignored)
               {
                 doMessage("Добавляем в архив");
-                zip.AddItem(fName, "Logs");                
+                zip.AddItem(fName, nameFolder_Archive);                
               }
               else
               {

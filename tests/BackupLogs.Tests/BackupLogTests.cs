@@ -57,7 +57,7 @@ namespace BackupLogs.Tests
       List<string> current = logs(year, 25);
       var (src, dst) = makeFolders(older.Concat(current).Append(rotated));
       List<string> messages = new List<string>();
-      BackupLog backup = new BackupLog(src, dst, "*.log*", "log");
+      BackupLog backup = new BackupLog(src, dst, "*.log*", "log", "Archive");
       backup.onMessage += messages.Add;
 
       backup.doWork();
@@ -65,7 +65,7 @@ namespace BackupLogs.Tests
       string zipPath = Assert.Single(Directory.GetFiles(dst));
       Assert.Matches(@"^\d{8}_\d{6}\.zip$", Path.GetFileName(zipPath));
       using (ZipArchive zip = ZipFile.OpenRead(zipPath))
-        Assert.Equal(older.Append(rotated).Select(n => "Logs/" + n).OrderBy(n => n), zip.Entries.Select(e => e.FullName).OrderBy(n => n));
+        Assert.Equal(older.Append(rotated).Select(n => "Archive/" + n).OrderBy(n => n), zip.Entries.Select(e => e.FullName).OrderBy(n => n));
       Assert.Equal(current.OrderBy(n => n), sourceNames(src).OrderBy(n => n));
       Assert.Equal("BackupLog: Execute", messages.First());
       Assert.Equal("BackupLog: OK", messages.Last());
