@@ -69,15 +69,15 @@ namespace BackupLogs
             
             foreach (String fName in files)
             {
-              // When "ignored" is true, the file goes into the archive. When it is false, the file
+              // When "toArchive" is true, the file goes into the archive. When it is false, the file
               // is kept in place.
-              Boolean ignored = false;
+              Boolean toArchive = false;
               FileInfo fInfo = new FileInfo(fName);
               doMessage("файл: "+fInfo.Name);
               // Names that do not begin with the current year are always archived, which covers
               // earlier years.
               if (!fInfo.Name.StartsWith(currDate.Year.ToString()))
-                ignored = true;
+                toArchive = true;
               else if (!fInfo.Extension.StartsWith("."+extension))
               {
                 // Handles rotated names such as name.ext.suffix. The part after ".ext" is checked
@@ -90,13 +90,13 @@ namespace BackupLogs
                   // looks for "." plus the year.
                   String strYear = fInfo.Name.Substring(index + extension.Length + 1);
                   if (strYear.StartsWith("." + currDate.Year.ToString()))
-                    ignored = true;
+                    toArchive = true;
                 }
               }
             
 
 
-              if (ignored)
+              if (toArchive)
               {
                 doMessage("Добавляем в архив");
                 zip.AddItem(fName, nameFolder_Archive);                
