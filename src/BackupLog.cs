@@ -63,9 +63,9 @@ namespace BackupLogs
         {
           try
           {
-            zip.ReadProgress += new EventHandler<ReadProgressEventArgs>(zip_ReadProgress);
-            zip.SaveProgress += new EventHandler<SaveProgressEventArgs>(zip_SaveProgress);
-            zip.ZipError += new EventHandler<ZipErrorEventArgs>(zip_ZipError);
+            zip.ReadProgress += zip_ReadProgress;
+            zip.SaveProgress += zip_SaveProgress;
+            zip.ZipError += zip_ZipError;
             
             foreach (String fName in files)
             {
@@ -137,9 +137,9 @@ namespace BackupLogs
           }
           finally
           {
-            zip.ZipError -= new EventHandler<ZipErrorEventArgs>(zip_ZipError);
-            zip.SaveProgress -= new EventHandler<SaveProgressEventArgs>(zip_SaveProgress);
-            zip.ReadProgress -= new EventHandler<ReadProgressEventArgs>(zip_ReadProgress);
+            zip.ZipError -= zip_ZipError;
+            zip.SaveProgress -= zip_SaveProgress;
+            zip.ReadProgress -= zip_ReadProgress;
             doMessage("Закроем поток архива.");
             zip.Dispose();
           }
@@ -203,7 +203,7 @@ namespace BackupLogs
     /// </summary>
     private void doMessage(String message)
     {
-      if (!(onMessage == null))
+      if (onMessage != null)
         onMessage(message);
     }
 
